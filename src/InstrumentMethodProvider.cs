@@ -18,6 +18,8 @@ using ILoggerFactory = Microsoft.Extensions.Logging.ILoggerFactory;
 
 namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
 {
+    using Utilities = Helpers.Utilities;
+
     /// <summary>
     /// Reads, splits and combines instrument method files and prepares the default method tree
     /// </summary>
@@ -385,8 +387,9 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
                 // The combined method's metadata, including its checksum, is recorded in the LC/MS
                 // config so that later tamper checks can compare against it; a failure here
                 // returns an empty response even though the combined file was already written.
+                // That file already sits beside the LC/MS config, so it is not copied there.
                 if (!_methodConfigurationProvider.SaveCombinedMetadata(msMethodMetadata, lcMethodMetadata,
-                        combineRequest.OutputMethodFullFileName, _gatesheadFolders.LcMsConfigFileName))
+                        combineRequest.OutputMethodFullFileName, _gatesheadFolders.LcMsConfigFileName, false, true))
                     return new DefaultMethodResponse();
 
                 var defaultMethodResponse = CreateDefaultMethodResponse(combineRequest.OutputMethodFullFileName, userSelections.IsForInstSetup, userSelections.OverwriteDefaultMethod);

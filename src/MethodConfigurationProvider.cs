@@ -10,6 +10,8 @@ using Brimerel.Xcalibur.Service.Module.GatesheadMethod.Models;
 
 namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
 {
+    using Utilities = Helpers.Utilities;
+
     /// <summary>
     /// Manages the persistence of template method metadata for the load gesture configuration option
     /// </summary>
