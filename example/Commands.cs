@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Autofac;
+using Brimerel.Xcalibur.Common.Models.Exceptions;
+using Brimerel.Xcalibur.Service.Module.GatesheadMethod;
+using Brimerel.Xcalibur.Service.Module.GatesheadMethod.Models;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace Brimerel.Xcalibur.Service.Host.Example
+{
+    /// <summary>
+    /// The example's commands: each takes the words after its name and returns what it prints.
+    /// </summary>
+    internal sealed class Commands
+    {
+        private const string OverwriteWord = "overwrite";
+
+        private readonly IInstrumentMethodProvider _instrumentMethodProvider;
+        private readonly IMethodConfigurationProvider _methodConfigurationProvider;
+        private readonly Dictionary<string, (string Usage, int MinimumWords, Func<string[], bool, Task<object>> Run)> _commands;
+
+        public Commands(IContainer container)
+        {
+            _instrumentMethodProvider = container.Resolve<IInstrumentMethodProvider>();
+            _methodConfigurationProvider = container.Resolve<IMethodConfigurationProvider>();
+
+            _commands = new Dictionary<string, (string, int, Func<string[], bool, Task<object>>)>
+            {
+                ["info"] = ("info FILE [text]", 1, (words, _) =>
+                    Result(_instrumentMethodProvider.GetMethodFileInfo(words[0], words.Length > 1 && words[1] == "text"))),
+                ["split"] = ("split IN DEVICE OUT [DEVICE OUT]... [overwrite]", 3, Split),
+                ["combine"] = ("combine OUT IN IN [IN]... [overwrite]", 3, Combine),
+                ["crc"] = ("crc FILE", 1, (words, _) => Result(_methodConfigurationProvider.CalculateCrc32(words[0]))),
+            };
+        }
+
+        /// <summary>
+        /// Runs one command line and prints its result, its usage or the list of commands.
+        /// </summary>
+        public void Run(string line)
+        {
+            var words = SplitWords(line);
+            if (words.Count == 0)
+            {
+                return;
+            }
+
+            if (!_commands.TryGetValue(words[0], out var command))
+            {
+                Console.WriteLine("commands:");
+                foreach (var known in _commands.Values)
+                {
+                    Console.WriteLine("  " + known.Usage);
+                }
+
+                return;
+            }
+
+            var overwrite = words.Count > 1 && words[^1] == OverwriteWord;
+            var arguments = words.Skip(1).Take(words.Count - (overwrite ? 2 : 1)).ToArray();
+            if (arguments.Length < command.MinimumWords)
+            {
+                Console.WriteLine("usage: " + command.Usage);
+                return;
+            }
+
+            try
+            {
+                Print(command.Run(arguments, overwrite).GetAwaiter().GetResult());
+            }
+            catch (XcsIdException e)
+            {
+                Console.WriteLine($"error: {e.Message} (id {e.ErrorId})");
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine($"error: {e.Message}");
+            }
+        }
+
+        public static void Print(object result)
+        {
+            Console.WriteLine(JsonConvert.SerializeObject(result, Formatting.Indented, new StringEnumConverter()));
+        }
+
+        private static Task<object> Result(object result)
+        {
+            return Task.FromResult(result);
+        }
+
+        private Task<object> Split(string[] words, bool overwrite)
+        {
+            var request = new SplitMethodRequest { InputMethodFullFileName = words[0] };
+            for (var index = 1; index + 1 < words.Length; index += 2)
+            {
+                request.SplitMethods.Add(new SplitMethodItem { DeviceName = words[index], SplitMethodFullFileName = words[index + 1] });
+            }
+
+            var result = _instrumentMethodProvider.SplitMethod(request, overwrite);
+            return Result(new { Result = result, _instrumentMethodProvider.LastErrorMessage });
+        }
+
+        private Task<object> Combine(string[] words, bool overwrite)
+        {
+            var request = new CombineMethodsRequest { OutputMethodFullFileName = words[0], CombineMethodFullFileNames = words.Skip(1).ToList() };
+            var result = _instrumentMethodProvider.CombineMethods(request, overwrite);
+            return Result(new { Result = result, _instrumentMethodProvider.LastErrorMessage });
+        }
+
+        /// <summary>
+        /// Words split at white space; a word in double quotes may hold spaces.
+        /// </summary>
+        private static List<string> SplitWords(string line)
+        {
+            var words = new List<string>();
+            var word = new StringBuilder();
+            var quoted = false;
+            var started = false;
+            foreach (var character in line)
+            {
+                if (character == '"')
+                {
+                    quoted = !quoted;
+                    started = true;
+                }
+                else if (char.IsWhiteSpace(character) && !quoted)
+                {
+                    if (started)
+                    {
+                        words.Add(word.ToString());
+                    }
+
+                    word.Clear();
+                    started = false;
+                }
+                else
+                {
+                    word.Append(character);
+                    started = true;
+                }
+            }
+
+            if (started)
+            {
+                words.Add(word.ToString());
+            }
+
+            return words;
+        }
+    }
+}
