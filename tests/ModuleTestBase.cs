@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading.Tasks;
+using Autofac;
+using Brimerel.Xcalibur.Common.Models.GatesheadConfiguration;
+using Brimerel.Xcalibur.Common.Models.GhCard;
+using Brimerel.Xcalibur.Service.Contracts.Auditing;
+using Brimerel.Xcalibur.Service.Host;
+using Brimerel.Xcalibur.Service.Host.Example;
+using BrimerelFisher.CommonCore.Data.Business;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
+{
+    /// <summary>
+    /// Each test gets its own working folder, which the module uses as its base folder under test,
+    /// and a container joined as the example joins it, with the audit trail recorded.
+    /// </summary>
+    public abstract class ModuleTestBase : IDisposable
+    {
+        private readonly string _previousDirectory;
+        private IContainer _container;
+
+        protected ModuleTestBase()
+        {
+            Helpers.Utilities.IsRunningUnitTest = true;
+            _previousDirectory = Environment.CurrentDirectory;
+            Folder = Directory.CreateTempSubdirectory("gatesheadmethod-").FullName;
+            Environment.CurrentDirectory = Folder;
+            HostData = new HostData
+            {
+                Options = 0,
+                GhConfiguration = new GatesheadConfigurationResponse
+                {
+                    IsFullGatesheadConfiguration = true,
+                    MsModuleInfo = new ModuleInfo { FamilyName = "Orbital", ModelName = "Q100", DriverVersion = "3.1" },
+                    AsModuleInfo = new LcModuleInfo
+                    {
+                        FamilyName = "LC", ModelName = "Nano LC", DriverVersion = "2.0", LcModel = "NanoLC", FlowRegime = "Nano",
+                        LcType = "Gradient", InjectionWorkflow = "Direct"
+                    }
+                },
+                Cards = new Dictionary<string, GhCardDetails>
+                {
+                    ["card-1"] = new GhCardDetails { CardType = "Analytical", Model = "C18-150", ColumnInternalDiameterInMicroM = 75, ColumnLengthInCm = 15 },
+                    ["card-2"] = new GhCardDetails { CardType = "Trap", Model = "C18-250", ColumnInternalDiameterInMicroM = 150, ColumnLengthInCm = 25 }
+                }
+            };
+        }
+
+        protected string Folder { get; }
+
+        protected HostData HostData { get; }
+
+        protected List<string> AuditRecords { get; } = new List<string>();
+
+        protected IContainer Container => _container ??= BuildContainer();
+
+        protected T Resolve<T>()
+        {
+            return Container.Resolve<T>();
+        }
+
+        /// <summary>
+        /// A new container over the same folder, as after a restart of the host.
+        /// </summary>
+        protected IContainer BuildContainer(Action<ContainerBuilder> register = null)
+        {
+            var builder = Program.CreateHostBuilder(HostData, NullLoggerFactory.Instance);
+            builder.RegisterInstance(new RecordingAuditTrail(AuditRecords)).As<IAuditTrailManager>();
+            register?.Invoke(builder);
+            return builder.Build();
+        }
+
+        /// <summary>
+        /// Writes a method file holding the named devices, each with text "NAME method" and a
+        /// stream "Data" holding the name.
+        /// </summary>
+        protected string WriteMethod(string fileName, params string[] deviceNames)
+        {
+            var writer = InstrumentMethodWriterFactory.CreateInstrumentMethodWriter();
+            foreach (var deviceName in deviceNames)
+            {
+                var device = DeviceMethodFactory.CreateDeviceMethod(deviceName + " method");
+                device.GetStreamBytes()["Data"] = Encoding.UTF8.GetBytes(deviceName);
+                writer.GetDevices().Add(deviceName, device);
+            }
+
+            var path = Path.Combine(Folder, fileName);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            Assert.True(writer.SaveAs(path));
+            return path;
+        }
+
+        public void Dispose()
+        {
+            _container?.Dispose();
+            Environment.CurrentDirectory = _previousDirectory;
+            foreach (var file in Directory.GetFiles(Folder, "*", SearchOption.AllDirectories))
+            {
+                File.SetAttributes(file, FileAttributes.Normal);
+            }
+
+            Directory.Delete(Folder, true);
+        }
+
+        private sealed class RecordingAuditTrail : IAuditTrailManager
+        {
+            private readonly List<string> _records;
+
+            public RecordingAuditTrail(List<string> records)
+            {
+                _records = records;
+            }
+
+            public Task LogFileTrackingAndCommit(string fileName, FileTrackingStatus status, string reason)
+            {
+                lock (_records)
+                {
+                    _records.Add($"{status} {fileName}");
+                }
+
+                return Task.CompletedTask;
+            }
+
+            public Task LogEventRecordAndCommit(string userName, string eventText, string comment)
+            {
+                lock (_records)
+                {
+                    _records.Add($"Event {userName}");
+                }
+
+                return Task.CompletedTask;
+            }
+        }
+    }
+}
