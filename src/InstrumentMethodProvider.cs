@@ -394,10 +394,9 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
 
                 var defaultMethodResponse = CreateDefaultMethodResponse(combineRequest.OutputMethodFullFileName, userSelections.IsForInstSetup, userSelections.OverwriteDefaultMethod);
 
-                // The cache is updated under the raw requested length rather than the composite
-                // key built above, so later cache lookups by the composite key do not find this
-                // entry.
-                methodTreeResults.AddMatchedDefaultMethod(userSelections.MethodLength.ToString(CultureInfo.InvariantCulture), combineRequest.OutputMethodFullFileName);
+                // The cache is updated under the composite key built above, so a later request for
+                // the same default method is served from it.
+                methodTreeResults.AddMatchedDefaultMethod(cacheKey, combineRequest.OutputMethodFullFileName);
 
                 return defaultMethodResponse;
             }
