@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Autofac;
 using Brimerel.Xcalibur.Common.Models.Exceptions;
+using Brimerel.Xcalibur.Common.Models.GatesheadConfiguration;
 using Brimerel.Xcalibur.Service.Module.GatesheadMethod;
 using Brimerel.Xcalibur.Service.Module.GatesheadMethod.Models;
 using Newtonsoft.Json;
@@ -35,6 +37,14 @@ namespace Brimerel.Xcalibur.Service.Host.Example
                 ["split"] = ("split IN DEVICE OUT [DEVICE OUT]... [overwrite]", 3, Split),
                 ["combine"] = ("combine OUT IN IN [IN]... [overwrite]", 3, Combine),
                 ["crc"] = ("crc FILE", 1, (words, _) => Result(_methodConfigurationProvider.CalculateCrc32(words[0]))),
+                ["config-save"] = ("config-save METADATA.json CONFIG [nocopy] [overwrite]", 2, (words, overwrite) =>
+                    Result(_methodConfigurationProvider.Save(ReadJson<TemplateMethodMetadata>(words[0]), words[1], !words.Contains("nocopy"), overwrite))),
+                ["config-delete"] = ("config-delete NAME CONFIG", 2, (words, _) => Result(_methodConfigurationProvider.Delete(words[0], words[1]))),
+                ["options"] = ("options", 0, (_, _) => Result(_methodConfigurationProvider.GetMethodConfigOpts())),
+                ["tree"] = ("tree SELECTION.json", 1, (words, _) => Result(_instrumentMethodProvider.GetMethodTree(ReadJson<ModeSelection>(words[0])))),
+                ["default"] = ("default SELECTION.json", 1, (words, _) =>
+                    Result(_instrumentMethodProvider.GetDefaultMethodForMethodTreeResponse(ReadJson<DefaultMethodSelection>(words[0])))),
+                ["validate"] = ("validate FILE...", 1, (words, _) => Result(_instrumentMethodProvider.ValidateDefaultMethod(words))),
             };
         }
 
@@ -85,6 +95,11 @@ namespace Brimerel.Xcalibur.Service.Host.Example
         public static void Print(object result)
         {
             Console.WriteLine(JsonConvert.SerializeObject(result, Formatting.Indented, new StringEnumConverter()));
+        }
+
+        private static T ReadJson<T>(string fileName)
+        {
+            return JsonConvert.DeserializeObject<T>(File.ReadAllText(fileName));
         }
 
         private static Task<object> Result(object result)

@@ -9,6 +9,8 @@ using Brimerel.Xcalibur.Common.Models.GhCard;
 using Brimerel.Xcalibur.Service.Contracts.Auditing;
 using Brimerel.Xcalibur.Service.Host;
 using Brimerel.Xcalibur.Service.Host.Example;
+using Brimerel.Xcalibur.Service.Module.GatesheadMethod.Helpers;
+using Brimerel.Xcalibur.Service.Module.GatesheadMethod.Models;
 using BrimerelFisher.CommonCore.Data.Business;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -25,6 +27,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
     {
         private readonly string _previousDirectory;
         private IContainer _container;
+        private GatesheadFolders _folders;
 
         protected ModuleTestBase()
         {
@@ -61,6 +64,11 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
 
         protected IContainer Container => _container ??= BuildContainer();
 
+        /// <summary>
+        /// The module's folders, as it computes them under test.
+        /// </summary>
+        internal GatesheadFolders Folders => _folders ??= new GatesheadFolders(null);
+
         protected T Resolve<T>()
         {
             return Container.Resolve<T>();
@@ -95,6 +103,32 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             Assert.True(writer.SaveAs(path));
             return path;
+        }
+
+        /// <summary>
+        /// An MS template of the host's configuration, Proteomics > Discovery > DDA.
+        /// </summary>
+        protected static TemplateMethodMetadata MsMetadata(string fileName, double duration = 30, string version = "1.2")
+        {
+            return new TemplateMethodMetadata
+            {
+                TemplateMethodFullName = fileName, InstMethodType = "Ms", MethodRun = "Single", CardModel = "C18-150", ApplicationMode = "Proteomics",
+                ApplicationType = "Discovery", MethodType = "DDA", MethodDurationTime = duration, MsFamily = "Orbital", MsModel = "Q100",
+                MsTemplateMethodFileVersion = version
+            };
+        }
+
+        /// <summary>
+        /// An LC template of the host's configuration, Proteomics > Discovery > DDA.
+        /// </summary>
+        protected static TemplateMethodMetadata LcMetadata(string fileName, double duration = 30, string version = "2.0")
+        {
+            return new TemplateMethodMetadata
+            {
+                TemplateMethodFullName = fileName, InstMethodType = "Lc", MethodRun = "Single", CardModel = "C18-150", ApplicationMode = "Proteomics",
+                ApplicationType = "Discovery", MethodType = "DDA", MethodDurationTime = duration, LcDriverId = "NanoLC", LcFlowRegime = "Nano",
+                LcType = "Gradient", LcInjectionWorkflow = "Direct", LcTemplateMethodFileVersion = version
+            };
         }
 
         public void Dispose()
