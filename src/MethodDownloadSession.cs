@@ -342,10 +342,11 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
                 // Check if request to cancel was made
                 if (_sessionInfo.CancelTokenSource.IsCancellationRequested)
                 {
-                    // ResetToIdle clears SessionId, so the cancelled event carries an empty id.
+                    // ResetToIdle clears SessionId, so the cancelled session's id is kept for the event.
+                    var cancelledSessionId = _sessionInfo.SessionId;
                     await AsyncUtilities.CriticalSection(_semaphore, ResetToIdle);
                     _methodDownloadSessionSubject?.RaiseEvent(
-                        new GhMethodDownloadSessionCancelledEventArgs(_sessionInfo.SessionId));
+                        new GhMethodDownloadSessionCancelledEventArgs(cancelledSessionId));
                     return;
                 }
 
