@@ -254,9 +254,11 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
                 }
 
                 // The old token source may be cancelled, so a new one is made; IsResume makes
-                // DownloadTask continue from SubState and MetadataIndex.
+                // DownloadTask continue from SubState and MetadataIndex. The session is
+                // downloading again, so a second retry is refused and a cancel waits for the task.
                 _sessionInfo.CancelTokenSource = new CancellationTokenSource();
                 _sessionInfo.IsResume = true;
+                _sessionInfo.State = GhMethodDownloadSessionState.Downloading;
                 Task.Run(DownloadTask, _sessionInfo.CancelTokenSource.Token);
 
                 return true;
