@@ -7,8 +7,11 @@ using System.Threading.Tasks;
 using Autofac;
 using Brimerel.Xcalibur.Common.Models.Exceptions;
 using Brimerel.Xcalibur.Common.Models.GatesheadConfiguration;
+using Brimerel.Xcalibur.Common.Models.GhMethodDownload.Events;
+using Brimerel.Xcalibur.Common.Models.GhMethodDownload.Model;
 using Brimerel.Xcalibur.Service.Module.GatesheadMethod;
 using Brimerel.Xcalibur.Service.Module.GatesheadMethod.Models;
+using Brimerel.Xcalibur.Service.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
@@ -23,12 +26,19 @@ namespace Brimerel.Xcalibur.Service.Host.Example
 
         private readonly IInstrumentMethodProvider _instrumentMethodProvider;
         private readonly IMethodConfigurationProvider _methodConfigurationProvider;
+        private readonly IMethodDownloadSession _methodDownloadSession;
+        private readonly ITemplateMethodManager _templateMethodManager;
+        private Dictionary<string, GhMatchedMethodTemplate> _detectedTemplates = new Dictionary<string, GhMatchedMethodTemplate>();
         private readonly Dictionary<string, (string Usage, int MinimumWords, Func<string[], bool, Task<object>> Run)> _commands;
 
         public Commands(IContainer container)
         {
             _instrumentMethodProvider = container.Resolve<IInstrumentMethodProvider>();
             _methodConfigurationProvider = container.Resolve<IMethodConfigurationProvider>();
+            _methodDownloadSession = container.Resolve<IMethodDownloadSession>();
+            _templateMethodManager = container.Resolve<ITemplateMethodManager>();
+            container.Resolve<ISubjectWrapper<GhMethodDownloadSessionEventArgsBase>>().Events.Subscribe(
+                download => Console.WriteLine($"event: {download.GetType().Name} {JsonConvert.SerializeObject(download)}"));
 
             _commands = new Dictionary<string, (string, int, Func<string[], bool, Task<object>>)>
             {
@@ -45,6 +55,26 @@ namespace Brimerel.Xcalibur.Service.Host.Example
                 ["default"] = ("default SELECTION.json", 1, (words, _) =>
                     Result(_instrumentMethodProvider.GetDefaultMethodForMethodTreeResponse(ReadJson<DefaultMethodSelection>(words[0])))),
                 ["validate"] = ("validate FILE...", 1, (words, _) => Result(_instrumentMethodProvider.ValidateDefaultMethod(words))),
+                ["detect"] = ("detect", 0, Detect),
+                ["download"] = ("download", 0, async (_, _) => await _methodDownloadSession.StartDownloadSession(_detectedTemplates)),
+                ["status"] = ("status", 0, async (_, _) => await _methodDownloadSession.GetStatus()),
+                ["wait"] = ("wait", 0, Wait),
+                ["cancel"] = ("cancel [ID]", 0, async (words, _) =>
+                {
+                    await _methodDownloadSession.CancelDownloadSession(words.FirstOrDefault());
+                    return "cancel requested";
+                }),
+                ["retry"] = ("retry ID", 1, async (words, _) =>
+                {
+                    await _methodDownloadSession.RetryDownloadSession(words[0]);
+                    return "retry started";
+                }),
+                ["demo"] = ("demo N", 1, async (words, _) =>
+                {
+                    await _methodDownloadSession.SetDemoScenario(int.Parse(words[0]));
+                    return "demo " + words[0];
+                }),
+                ["freespace"] = ("freespace PATH", 1, (words, _) => Result(_templateMethodManager.AvailableFreeSpace(words[0]))),
             };
         }
 
@@ -105,6 +135,36 @@ namespace Brimerel.Xcalibur.Service.Host.Example
         private static Task<object> Result(object result)
         {
             return Task.FromResult(result);
+        }
+
+        /// <summary>
+        /// Detects the new template pairs and keeps them for download; with none new, the pairs
+        /// kept before stay.
+        /// </summary>
+        private async Task<object> Detect(string[] words, bool overwrite)
+        {
+            var detected = await _methodDownloadSession.GetDetectedMatchedLatestTemplate();
+            if (detected.Count > 0)
+            {
+                _detectedTemplates = detected;
+            }
+
+            return detected;
+        }
+
+        /// <summary>
+        /// Polls the download status until the session is neither downloading nor cancelling.
+        /// </summary>
+        private async Task<object> Wait(string[] words, bool overwrite)
+        {
+            var status = await _methodDownloadSession.GetStatus();
+            while (status.State == GhMethodDownloadSessionState.Downloading || status.State == GhMethodDownloadSessionState.Cancelling)
+            {
+                await Task.Delay(250);
+                status = await _methodDownloadSession.GetStatus();
+            }
+
+            return status;
         }
 
         private Task<object> Split(string[] words, bool overwrite)

@@ -131,7 +131,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
             };
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             _container?.Dispose();
             Environment.CurrentDirectory = _previousDirectory;
