@@ -7,9 +7,12 @@ using System.Threading.Tasks;
 using Autofac;
 using Brimerel.Xcalibur.Common.Models.Exceptions;
 using Brimerel.Xcalibur.Common.Models.GatesheadConfiguration;
+using Brimerel.Xcalibur.Common.Models.GhCard.Events;
 using Brimerel.Xcalibur.Common.Models.GhMethodDownload.Events;
 using Brimerel.Xcalibur.Common.Models.GhMethodDownload.Model;
 using Brimerel.Xcalibur.Service.Module.GatesheadMethod;
+using Brimerel.Xcalibur.Service.Module.GatesheadMethod.GhCard;
+using Brimerel.Xcalibur.Service.Module.GatesheadMethod.MethodManual;
 using Brimerel.Xcalibur.Service.Module.GatesheadMethod.Models;
 using Brimerel.Xcalibur.Service.Utilities;
 using Newtonsoft.Json;
@@ -28,7 +31,11 @@ namespace Brimerel.Xcalibur.Service.Host.Example
         private readonly IMethodConfigurationProvider _methodConfigurationProvider;
         private readonly IMethodDownloadSession _methodDownloadSession;
         private readonly ITemplateMethodManager _templateMethodManager;
+        private readonly IMethodManualSession _methodManualSession;
+        private readonly IGhCardHistoryManager _cardHistoryManager;
+        private readonly ISubjectWrapper<GhCardEventArgsBase> _cardSubject;
         private Dictionary<string, GhMatchedMethodTemplate> _detectedTemplates = new Dictionary<string, GhMatchedMethodTemplate>();
+        private Dictionary<string, GhMatchedMethodTemplate> _importedTemplates = new Dictionary<string, GhMatchedMethodTemplate>();
         private readonly Dictionary<string, (string Usage, int MinimumWords, Func<string[], bool, Task<object>> Run)> _commands;
 
         public Commands(IContainer container)
@@ -37,6 +44,10 @@ namespace Brimerel.Xcalibur.Service.Host.Example
             _methodConfigurationProvider = container.Resolve<IMethodConfigurationProvider>();
             _methodDownloadSession = container.Resolve<IMethodDownloadSession>();
             _templateMethodManager = container.Resolve<ITemplateMethodManager>();
+            _methodManualSession = container.Resolve<IMethodManualSession>();
+            // Resolved now, as the host does at start, so the history sees every card event.
+            _cardHistoryManager = container.Resolve<IGhCardHistoryManager>();
+            _cardSubject = container.Resolve<ISubjectWrapper<GhCardEventArgsBase>>();
             container.Resolve<ISubjectWrapper<GhMethodDownloadSessionEventArgsBase>>().Events.Subscribe(
                 download => Console.WriteLine($"event: {download.GetType().Name} {JsonConvert.SerializeObject(download)}"));
 
@@ -75,6 +86,23 @@ namespace Brimerel.Xcalibur.Service.Host.Example
                     return "demo " + words[0];
                 }),
                 ["freespace"] = ("freespace PATH", 1, (words, _) => Result(_templateMethodManager.AvailableFreeSpace(words[0]))),
+                ["import"] = ("import ZIP", 1, async (words, _) => _importedTemplates = await _methodManualSession.GetMatchedLatestTemplates(words[0])),
+                ["update"] = ("update", 0, async (_, _) =>
+                {
+                    await _methodManualSession.StartLatestTemplatesUpdate(_importedTemplates);
+                    return "templates updated";
+                }),
+                ["card-insert"] = ("card-insert ID", 1, (words, _) =>
+                {
+                    _cardSubject.RaiseEvent(new GhCardInsertedEventArgs(words[0]));
+                    return Result("card inserted");
+                }),
+                ["card-fail"] = ("card-fail ID MSERRORID", 2, (words, _) =>
+                {
+                    _cardSubject.RaiseEvent(new GhCardFailureEventArgs(words[0], new GhCardStatus { MsErrorId = words[1] }));
+                    return Result("card failure raised");
+                }),
+                ["history"] = ("history", 0, (_, _) => Result(_cardHistoryManager.GetCardInsertedHistory())),
             };
         }
 
