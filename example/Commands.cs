@@ -59,7 +59,7 @@ namespace Brimerel.Xcalibur.Service.Host.Example
                 ["combine"] = ("combine OUT IN IN [IN]... [overwrite]", 3, Combine),
                 ["crc"] = ("crc FILE", 1, (words, _) => Result(_methodConfigurationProvider.CalculateCrc32(words[0]))),
                 ["config-save"] = ("config-save METADATA.json CONFIG [nocopy] [overwrite]", 2, (words, overwrite) =>
-                    Result(_methodConfigurationProvider.Save(ReadJson<TemplateMethodMetadata>(words[0]), words[1], !words.Contains("nocopy"), overwrite))),
+                    Result(_methodConfigurationProvider.Save(ReadJson<TemplateMethodMetadata>(words[0]), words[1], !words.Skip(2).Contains("nocopy"), overwrite))),
                 ["config-delete"] = ("config-delete NAME CONFIG", 2, (words, _) => Result(_methodConfigurationProvider.Delete(words[0], words[1]))),
                 ["options"] = ("options", 0, (_, _) => Result(_methodConfigurationProvider.GetMethodConfigOpts())),
                 ["tree"] = ("tree SELECTION.json", 1, (words, _) => Result(_instrumentMethodProvider.GetMethodTree(ReadJson<ModeSelection>(words[0])))),
@@ -150,7 +150,7 @@ namespace Brimerel.Xcalibur.Service.Host.Example
             }
         }
 
-        public static void Print(object result)
+        private static void Print(object result)
         {
             Console.WriteLine(JsonConvert.SerializeObject(result, Formatting.Indented, new StringEnumConverter()));
         }

@@ -9,7 +9,6 @@ using Brimerel.Xcalibur.Common.Models.GhCard.Events;
 using Brimerel.Xcalibur.Service.Contracts;
 using Brimerel.Xcalibur.Service.Contracts.Acquisition;
 using Brimerel.Xcalibur.Service.Contracts.Auditing;
-using Brimerel.Xcalibur.Service.Module.GatesheadMethod;
 using Brimerel.Xcalibur.Service.Module.ViExtension.Clients;
 using Brimerel.Xcalibur.Service.Utilities;
 using Brimerel.Xcalibur.Service.Utilities.Server;
