@@ -69,7 +69,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
 
             Assert.Equal(GhMethodDownloadSessionState.Completed, (await WaitForEnd()).State);
             WaitFor<GhMethodDownloadSessionCompletedEventArgs>();
-            AssertInstalled();
+            AssertTemplatesInstalled("lc30.meth", "ms30.meth");
             Assert.Empty(Directory.GetDirectories(Folders.GhMethodDownloadBaseFolder));
             var progress = Events<GhMethodDownloadSessionProgressEventArgs>().Select(e => e.Percentage).ToList();
             Assert.Equal(progress.OrderBy(p => p), progress);
@@ -104,7 +104,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
             await Session.SetDemoScenario(0);
             await Session.RetryDownloadSession(sessionId);
             Assert.Equal(GhMethodDownloadSessionState.Completed, (await WaitForEnd()).State);
-            AssertInstalled();
+            AssertTemplatesInstalled("lc30.meth", "ms30.meth");
         }
 
         [Fact]
@@ -175,14 +175,6 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
         private void WriteAgentStatus(bool isCloudConnectAllowed)
         {
             File.WriteAllText(Path.Combine(_agentFolder, "status.json"), JsonConvert.SerializeObject(new { IsCloudConnectAllowed = isCloudConnectAllowed }));
-        }
-
-        private void AssertInstalled()
-        {
-            Assert.True(File.Exists(Path.Combine(Folders.LcTemplateMethodsPath, "lc30.meth")));
-            Assert.True(File.Exists(Path.Combine(Folders.MsTemplateMethodsPath, "ms30.meth")));
-            Assert.Equal("lc30.meth", Assert.Single(JsonConvert.DeserializeObject<TemplateMethodMetadata[]>(File.ReadAllText(Folders.LcConfigFileName))).TemplateMethodFullName);
-            Assert.Equal("ms30.meth", Assert.Single(JsonConvert.DeserializeObject<TemplateMethodMetadata[]>(File.ReadAllText(Folders.MsConfigFileName))).TemplateMethodFullName);
         }
 
         private async Task<GhMethodDownloadSessionStatus> WaitForEnd()

@@ -13,6 +13,7 @@ using Brimerel.Xcalibur.Service.Module.GatesheadMethod.Helpers;
 using Brimerel.Xcalibur.Service.Module.GatesheadMethod.Models;
 using BrimerelFisher.CommonCore.Data.Business;
 using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -129,6 +130,17 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
                 ApplicationType = "Discovery", MethodType = "DDA", MethodDurationTime = duration, LcDriverId = "NanoLC", LcFlowRegime = "Nano",
                 LcType = "Gradient", LcInjectionWorkflow = "Direct", LcTemplateMethodFileVersion = version
             };
+        }
+
+        /// <summary>
+        /// The LC and MS template files sit in their folders, and each config file lists only its one.
+        /// </summary>
+        protected void AssertTemplatesInstalled(string lcFileName, string msFileName)
+        {
+            Assert.True(File.Exists(Path.Combine(Folders.LcTemplateMethodsPath, lcFileName)));
+            Assert.True(File.Exists(Path.Combine(Folders.MsTemplateMethodsPath, msFileName)));
+            Assert.Equal(lcFileName, Assert.Single(JsonConvert.DeserializeObject<TemplateMethodMetadata[]>(File.ReadAllText(Folders.LcConfigFileName))).TemplateMethodFullName);
+            Assert.Equal(msFileName, Assert.Single(JsonConvert.DeserializeObject<TemplateMethodMetadata[]>(File.ReadAllText(Folders.MsConfigFileName))).TemplateMethodFullName);
         }
 
         public virtual void Dispose()

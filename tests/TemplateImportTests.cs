@@ -6,7 +6,6 @@ using Brimerel.Xcalibur.Common.Models.Exceptions;
 using Brimerel.Xcalibur.Common.Models.GhMethodDownload.Model;
 using Brimerel.Xcalibur.Service.Module.GatesheadMethod.MethodManual;
 using Brimerel.Xcalibur.Service.Module.GatesheadMethod.Models;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
@@ -28,10 +27,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
 
             await Session.StartLatestTemplatesUpdate(pairs);
 
-            Assert.True(File.Exists(Path.Combine(Folders.LcTemplateMethodsPath, "lc60.meth")));
-            Assert.True(File.Exists(Path.Combine(Folders.MsTemplateMethodsPath, "ms60.meth")));
-            Assert.Equal("lc60.meth", Assert.Single(JsonConvert.DeserializeObject<TemplateMethodMetadata[]>(File.ReadAllText(Folders.LcConfigFileName))).TemplateMethodFullName);
-            Assert.Equal("ms60.meth", Assert.Single(JsonConvert.DeserializeObject<TemplateMethodMetadata[]>(File.ReadAllText(Folders.MsConfigFileName))).TemplateMethodFullName);
+            AssertTemplatesInstalled("lc60.meth", "ms60.meth");
             Assert.Empty(Directory.GetDirectories(Folders.GhMethodDownloadBaseFolder));
         }
 
