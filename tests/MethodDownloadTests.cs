@@ -149,6 +149,18 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
             Assert.False(File.Exists(Path.Combine(Folders.GhMethodDownloadBaseFolder, "escaped.meth")));
         }
 
+        [Fact]
+        public void AvailableFreeSpace_IsTheFreeSpaceOfTheFoldersDriveInMegabytes_AndRefusesABlankPath()
+        {
+            var manager = Resolve<ITemplateMethodManager>();
+
+            var megabytes = manager.AvailableFreeSpace(Folder);
+
+            var expected = new DriveInfo(Path.GetPathRoot(Folder)).AvailableFreeSpace / (1024 * 1024);
+            Assert.InRange(megabytes, expected - 100, expected + 100);
+            Assert.Throws<ArgumentNullException>(() => manager.AvailableFreeSpace(" "));
+        }
+
         public override void Dispose()
         {
             _agent.StopAsync().GetAwaiter().GetResult();
