@@ -78,6 +78,20 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
         }
 
         [Fact]
+        public async Task Download_OfANewerVersionOfAnInstalledTemplate_ReplacesItsConfigEntry()
+        {
+            Folders.CheckGatesheadTemplateFoldersIfNotExist();
+            MethodConfigurationProvider.WriteToFile(Folders.LcConfigFileName, new List<TemplateMethodMetadata> { LcMetadata("lc30.meth", 30, "1.0") });
+            MethodConfigurationProvider.WriteToFile(Folders.MsConfigFileName, new List<TemplateMethodMetadata> { MsMetadata("ms30.meth", 30, "1.0") });
+
+            await Session.StartDownloadSession(await Session.GetDetectedMatchedLatestTemplate());
+
+            Assert.Equal(GhMethodDownloadSessionState.Completed, (await WaitForEnd()).State);
+            AssertTemplatesInstalled("lc30.meth", "ms30.meth");
+            Assert.Equal("2.0", JsonConvert.DeserializeObject<TemplateMethodMetadata[]>(File.ReadAllText(Folders.LcConfigFileName))[0].LcTemplateMethodFileVersion);
+        }
+
+        [Fact]
         public async Task Cancel_DuringASlowDownload_EndsIdle_WithACancelledEventCarryingTheSessionId()
         {
             await Session.SetDemoScenario(2);

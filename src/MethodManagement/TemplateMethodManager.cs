@@ -356,8 +356,11 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.MethodManagement
 
             // Metadata is cached only when its .meth file is really in the download folder. This
             // keeps the metadata files written at commit consistent with the files that get moved.
+            // The new entry replaces any entry of the same file name, as Save matches them.
             if (File.Exists(downloadedFileFullPath))
             {
+                cachedMetadata.RemoveAll(item => string.Compare(Path.GetFileNameWithoutExtension(item.TemplateMethodFullName),
+                    Path.GetFileNameWithoutExtension(newMetadata.TemplateMethodFullName), StringComparison.OrdinalIgnoreCase) == 0);
                 cachedMetadata.Add(newMetadata);
                 TransferFiles.Add(new TransferFile() { DownloadedFileFullPath = downloadedFileFullPath, FileName = newMetadata.TemplateMethodFullName, MethodType = methodType });
             }
