@@ -524,7 +524,18 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.MethodManagement
                     // a free destination. RollbackMovedMethodFiles and FinalCleanup both rely on
                     // that archive name.
                     GatesheadFoldersInfo.RenameFile(dest, dest + ArchiveFileExtension);
-                    File.Move(file.DownloadedFileFullPath, dest);
+                    try
+                    {
+                        File.Move(file.DownloadedFileFullPath, dest);
+                    }
+                    catch
+                    {
+                        // Rollback skips this unflagged file, so its archived original is
+                        // renamed back here and the live template stays in place.
+                        GatesheadFoldersInfo.RenameFile(dest + ArchiveFileExtension, dest);
+                        throw;
+                    }
+
                     // IsMoved is set only after the move succeeds. Rollback undoes only flagged
                     // files, so a failure partway through the loop leaves unmoved files alone.
                     file.IsMoved = true;
