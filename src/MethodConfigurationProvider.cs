@@ -477,13 +477,11 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
             }
             catch (Exception e)
             {
+                // Rethrown so that SaveCombinedMetadata records the error, saves nothing and
+                // reports failure.
                 _logger?.LogError(e, nameof(MethodConfigurationProvider));
+                throw;
             }
-
-            // On failure an empty metadata object is returned rather than null, and
-            // SaveCombinedMetadata would then save it.
-            return new TemplateMethodMetadata();
-            
         }
     }
 }

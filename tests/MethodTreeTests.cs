@@ -145,6 +145,19 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
         }
 
         [Fact]
+        public void SaveCombinedMetadata_OfAMissingCombinedFile_ReportsFailure_AndSavesNothing()
+        {
+            Folders.CheckGatesheadTemplateFoldersIfNotExist();
+            var configuration = (MethodConfigurationProvider)Configuration;
+
+            Assert.False(configuration.SaveCombinedMetadata(MsMetadata("ms30.meth"), LcMetadata("lc30.meth"),
+                Path.Combine(Folders.LcMsTemplateMethodsPath, "missing.meth"), Folders.LcMsConfigFileName, false, true));
+
+            Assert.NotEmpty(configuration.LastErrorMessage);
+            Assert.False(File.Exists(Folders.LcMsConfigFileName));
+        }
+
+        [Fact]
         public void GetDefaultMethod_TakesTheHighestTemplateVersion_AmongTemplatesOfEqualDuration()
         {
             InstallTemplates("1.10");
