@@ -118,10 +118,11 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
 
             return await AsyncUtilities.CriticalSection(_semaphore, () =>
             {
-                // A session in Error must be retried or cancelled first; only Idle, Completed or
-                // Cancelling states allow a fresh start.
+                // A session in Error must be retried or cancelled first, and a cancelling one
+                // must end; only Idle or Completed states allow a fresh start.
                 if (_sessionInfo.State == GhMethodDownloadSessionState.Error
-                    || _sessionInfo.State == GhMethodDownloadSessionState.Downloading)
+                    || _sessionInfo.State == GhMethodDownloadSessionState.Downloading
+                    || _sessionInfo.State == GhMethodDownloadSessionState.Cancelling)
                 {
                     string message = string.Format("State {0} : {1}", _sessionInfo.State,
                         ErrorMessageContainer.ErrorMessageDictionary[(int)ErrorCode.MethodDownload_Cannot_Be_Started]);

@@ -132,7 +132,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
         }
 
         [Fact]
-        public async Task Start_IsRefused_ForAnEmptyTemplateList_AndWhileDownloading()
+        public async Task Start_IsRefused_ForAnEmptyTemplateList_AndWhileDownloadingOrCancelling()
         {
             var empty = await Assert.ThrowsAnyAsync<XcsIdException>(() => Session.StartDownloadSession(new Dictionary<string, GhMatchedMethodTemplate>()));
             Assert.Equal((int)ErrorCode.MethodDownload_No_Template_List, empty.ErrorId);
@@ -144,6 +144,8 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
             Assert.Equal((int)ErrorCode.MethodDownload_Cannot_Be_Started, busy.ErrorId);
 
             await Session.CancelDownloadSession();
+            var cancelling = await Assert.ThrowsAnyAsync<XcsIdException>(() => Session.StartDownloadSession(pairs));
+            Assert.Equal((int)ErrorCode.MethodDownload_Cannot_Be_Started, cancelling.ErrorId);
             await WaitForEnd();
         }
 
