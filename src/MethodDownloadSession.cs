@@ -211,17 +211,17 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
         {
             await CheckAgentServiceCloudConnectAllow();
 
-            // Replaces the metadata list held by the session; a later StartDownloadSession builds
-            // its own list from the templates.
-            _sessionInfo.MetadataList = await _restClient.PostAsyncMethod<InstrumentMethodMetadata[]>(RouteGetMetadataList,
+            // Kept apart from the session's metadata list, which a running or retried download
+            // reads; a later StartDownloadSession builds its own list from the templates.
+            InstrumentMethodMetadata[] metadataList = await _restClient.PostAsyncMethod<InstrumentMethodMetadata[]>(RouteGetMetadataList,
                 "Get Method Metadata list", new {});
 
-            if (_sessionInfo.MetadataList.Length == 0)
+            if (metadataList.Length == 0)
             {
                 return new Dictionary<string, GhMatchedMethodTemplate>();
             }
 
-            return MatchMethodTemplates(_sessionInfo.MetadataList);
+            return MatchMethodTemplates(metadataList);
         }
 
         private Dictionary<string, GhMatchedMethodTemplate> MatchMethodTemplates(InstrumentMethodMetadata[] metaData)

@@ -92,6 +92,21 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
         }
 
         [Fact]
+        public async Task Detect_DuringADownload_LeavesTheSessionItsOwnTemplates()
+        {
+            await Session.SetDemoScenario(2);
+            WaitUntilStarted(await Session.StartDownloadSession(await Session.GetDetectedMatchedLatestTemplate()));
+            WriteAgentMethods(Download(LcMetadata("lc30.meth"), "lc30"), Download(MsMetadata("ms30.meth"), "ms30"),
+                Download(LcMetadata("lc60.meth", 60), "lc60"), Download(MsMetadata("ms60.meth", 60), "ms60"));
+
+            Assert.Equal(2, (await Session.GetDetectedMatchedLatestTemplate()).Count);
+            await Session.SetDemoScenario(0);
+
+            Assert.Equal(GhMethodDownloadSessionState.Completed, (await WaitForEnd()).State);
+            AssertTemplatesInstalled("lc30.meth", "ms30.meth");
+        }
+
+        [Fact]
         public async Task Cancel_DuringASlowDownload_EndsIdle_WithACancelledEventCarryingTheSessionId()
         {
             await Session.SetDemoScenario(2);
