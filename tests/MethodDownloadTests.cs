@@ -121,7 +121,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
         }
 
         [Fact]
-        public async Task AfterAFailure_ARetryWithAnotherIdIsRefused_AndARetryOfTheSessionCompletes()
+        public async Task AfterAFailure_ARetryWithAnotherIdIsRefused_AndARetryOfTheSessionDownloadsAgainAndCompletes()
         {
             await Session.SetDemoScenario(1);
             var sessionId = await Session.StartDownloadSession(await Session.GetDetectedMatchedLatestTemplate());
@@ -130,8 +130,10 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
             var refused = await Assert.ThrowsAnyAsync<XcsIdException>(() => Session.RetryDownloadSession("another"));
             Assert.Equal((int)ErrorCode.MethodDownload_Session_Does_Not_Match, refused.ErrorId);
 
-            await Session.SetDemoScenario(0);
+            await Session.SetDemoScenario(2);
             await Session.RetryDownloadSession(sessionId);
+            Assert.Equal(GhMethodDownloadSessionState.Downloading, (await Session.GetStatus()).State);
+            await Session.SetDemoScenario(0);
             Assert.Equal(GhMethodDownloadSessionState.Completed, (await WaitForEnd()).State);
             AssertTemplatesInstalled("lc30.meth", "ms30.meth");
         }
