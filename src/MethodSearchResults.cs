@@ -22,23 +22,26 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
         }
 
         /// <summary>
-        /// Updates a matching entry in place, otherwise adds it; the check and add are not atomic,
-        /// so two concurrent callers may both add.
+        /// Updates a matching entry in place, otherwise adds it; the check and add run under one
+        /// lock, so concurrent callers never both add.
         /// </summary>
         public void SetMethodLengthAndFileNameResults(MethodLengthAndFileNameResults methodResult)
         {
             ModeSelection modeSelection = methodResult.UserModeSelection;
 
-            foreach (MethodLengthAndFileNameResults results in _results)
+            lock (_results)
             {
-                if (results.UserModeSelection.IsSameModeSelection(modeSelection))
+                foreach (MethodLengthAndFileNameResults results in _results)
                 {
-                    results.Update(methodResult);
-                    return;
+                    if (results.UserModeSelection.IsSameModeSelection(modeSelection))
+                    {
+                        results.Update(methodResult);
+                        return;
+                    }
                 }
-            }
 
-            _results.Add(methodResult);
+                _results.Add(methodResult);
+            }
         }
 
         private readonly ConcurrentBag<MethodLengthAndFileNameResults> _results;
