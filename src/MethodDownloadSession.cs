@@ -506,6 +506,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
                             ErrorMessageContainer.ErrorMessageDictionary[(int)ErrorCode.MethodDownload_Fail_Download]);
                     }
 
+                    using (stream)
                     using (FileStream fileStream = File.Create(fileFullPath))
                     {
                         // Assumes the returned stream can seek; the copy always starts from the
