@@ -57,7 +57,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Tests
         {
             var source = Directory.CreateDirectory(Path.Combine(Folder, "zip")).FullName;
             MethodConfigurationProvider.WriteToFile(Path.Combine(source, Folders.GhLcMethodsConfigJson), lc);
-            MethodConfigurationProvider.WriteToFile(Path.Combine(source, Folders.GhMsMethodsconfigJson), ms);
+            MethodConfigurationProvider.WriteToFile(Path.Combine(source, Folders.GhMsMethodsConfigJson), ms);
             lc.ForEach(template => WriteMethod(Path.Combine("zip", template.TemplateMethodFullName), "LC"));
             ms.ForEach(template => WriteMethod(Path.Combine("zip", template.TemplateMethodFullName), "MS"));
             var zip = Path.Combine(Folder, "templates.zip");

@@ -7,7 +7,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Helpers
 {
     internal class GatesheadFolders
     {
-        public string GhMsMethodsconfigJson { get; } = "GhMsMethodsConfig.json";
+        public string GhMsMethodsConfigJson { get; } = "GhMsMethodsConfig.json";
         public string GhLcMethodsConfigJson { get; } = "GhLcMethodsConfig.json";
         public string GhLcMsMethodsConfigJson { get; } = "GhLcMsMethodsConfig.json";
 
@@ -19,11 +19,11 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Helpers
         private const string GhDefaultMethods = @"methods\GH Default Methods";
         private const string BrimerelDownloadBaseFolder = @"Brimerel\Xcalibur\MethodDownload";
 
-        private readonly string _ghuniqueinsertedcardhistoryJson = "GhUniqueInsertedCardHistory.json";
+        private readonly string _ghUniqueInsertedCardHistoryJson = "GhUniqueInsertedCardHistory.json";
 
         private readonly ILogger _logger;
 
-        private Policy _deleteRetryPolly;
+        private Policy _deleteRetryPolicy;
 
         public string BaseTemplateMethodsPath { get; private set; }
         public string MsTemplateMethodsPath { get; private set; }
@@ -83,19 +83,19 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Helpers
             {
                 if (!Directory.Exists(MsTemplateMethodsPath))
                 {
-                    var di = Directory.CreateDirectory(MsTemplateMethodsPath);
+                    Directory.CreateDirectory(MsTemplateMethodsPath);
                 }
                 if (!Directory.Exists(LcTemplateMethodsPath))
                 {
-                    var di = Directory.CreateDirectory(LcTemplateMethodsPath);
+                    Directory.CreateDirectory(LcTemplateMethodsPath);
                 }
                 if (!Directory.Exists(LcMsTemplateMethodsPath))
                 {
-                    var di = Directory.CreateDirectory(LcMsTemplateMethodsPath);
+                    Directory.CreateDirectory(LcMsTemplateMethodsPath);
                 }
                 if (!Directory.Exists(GhDefaultMethodsFolder))
                 {
-                    var di = Directory.CreateDirectory(GhDefaultMethodsFolder);
+                    Directory.CreateDirectory(GhDefaultMethodsFolder);
                 }
 
                 return true;
@@ -138,7 +138,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Helpers
         /// </summary>
         public void DeleteDestinationFolder(string destFolder)
         {
-            _deleteRetryPolly.Execute(() =>
+            _deleteRetryPolicy.Execute(() =>
             {
                 if (Directory.Exists(destFolder))
                 {
@@ -259,11 +259,11 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Helpers
             // under the application data folder.
             this.GhDefaultMethodsFolder = Path.Combine(Utilities.GetBaseFolder(registry.GetXcaliburPath()), GhDefaultMethods);
 
-            this.MsConfigFileName = Path.Combine(MsTemplateMethodsPath, this.GhMsMethodsconfigJson);
+            this.MsConfigFileName = Path.Combine(MsTemplateMethodsPath, this.GhMsMethodsConfigJson);
             this.LcConfigFileName = Path.Combine(LcTemplateMethodsPath, this.GhLcMethodsConfigJson);
             this.LcMsConfigFileName = Path.Combine(LcMsTemplateMethodsPath, this.GhLcMsMethodsConfigJson);
 
-            this.GhUniqueInsertedCardHistoryFileName = Path.Combine(GhHistoryFolder, _ghuniqueinsertedcardhistoryJson);
+            this.GhUniqueInsertedCardHistoryFileName = Path.Combine(GhHistoryFolder, _ghUniqueInsertedCardHistoryJson);
         }
 
         private void InitializeRetryPolicies()
@@ -273,11 +273,11 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Helpers
             var halfSecondWaitTime = TimeSpan.FromMilliseconds(500);
 
             // Any exception triggers a retry; each retry is logged with the exception message.
-            _deleteRetryPolly = Policy.Handle<Exception>()
-                .WaitAndRetry(retryCount, waitTime => halfSecondWaitTime,
-                    (result, timeSpan, context) =>
+            _deleteRetryPolicy = Policy.Handle<Exception>()
+                .WaitAndRetry(retryCount, retryAttempt => halfSecondWaitTime,
+                    (exception, timeSpan, context) =>
                     {
-                        _logger?.LogInformation($"Delete directory. result: {result?.Message ?? "unable to delete"}");
+                        _logger?.LogInformation($"Delete directory. result: {exception?.Message ?? "unable to delete"}");
                     });
         }
     }

@@ -301,7 +301,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.MethodManagement
             var retCollection = new List<InstrumentMethodMetadata>();
 
             var lcMetadata = _methodConfigurationProvider.LoadTemplateMethodMetadata(Path.Combine(extractPath, GatesheadFoldersInfo.GhLcMethodsConfigJson));
-            var msMetadata = _methodConfigurationProvider.LoadTemplateMethodMetadata(Path.Combine(extractPath, GatesheadFoldersInfo.GhMsMethodsconfigJson));
+            var msMetadata = _methodConfigurationProvider.LoadTemplateMethodMetadata(Path.Combine(extractPath, GatesheadFoldersInfo.GhMsMethodsConfigJson));
 
             // When either the LC or the MS metadata file in the extract folder is empty, nothing
             // is returned at all. Only complete sets are returned.
