@@ -263,12 +263,11 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
                         // A cartridge type present in the LC downloads but absent from the MS
                         // downloads produces no pairs, so only cartridge types found in both
                         // inputs can appear in the result.
-                        if (!downloadMsMetadata.TryGetValue(cartType, out var msTemplateMethodMetadata))
+                        if (!downloadMsMetadata.TryGetValue(cartType, out var msMethodMetadata))
                         {
                             continue;
                         }
 
-                        var msMethodMetadata = msTemplateMethodMetadata;
                         var lcMethodMetadata = lcMetadataPair.Value;
 
                         // Empty or null metadata lists on either side are skipped rather than
@@ -277,21 +276,21 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
                             continue;
 
                         // match MS metadata
-                        var downloadMsMetadata2 = _methodConfigOpts.GetMatchMsMetadata(msMethodMetadata, cartType, msModuleInfo);
-                        if (!downloadMsMetadata2.Any())
+                        var matchedMsMetadata = _methodConfigOpts.GetMatchMsMetadata(msMethodMetadata, cartType, msModuleInfo);
+                        if (!matchedMsMetadata.Any())
                         {
                             continue;
                         }
 
                         // match LC metadata
-                        var downloadLcMetadata2 = _methodConfigOpts.GetMatchLcMetadata(lcMethodMetadata, cartType, lcModuleInfo);
-                        if (!downloadLcMetadata2.Any())
+                        var matchedLcMetadata = _methodConfigOpts.GetMatchLcMetadata(lcMethodMetadata, cartType, lcModuleInfo);
+                        if (!matchedLcMetadata.Any())
                         {
                             continue;
                         }
 
                         var selectMode = new ModeSelection(cartType, runMode, msModuleInfo, lcModuleInfo);
-                        GetPairedMetadata(downloadMsMetadata2, downloadLcMetadata2, selectMode, pairedMetadata);
+                        GetPairedMetadata(matchedMsMetadata, matchedLcMetadata, selectMode, pairedMetadata);
                     }
                 }
                 else
@@ -328,7 +327,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
         {
             // The cached tree results are looked up before the selection is validated, so this
             // lookup must tolerate a null selection.
-            var     methodTreeResults = _methodTreeResults.GetMethodTreeAndFileNameResults(userSelections);
+            var methodTreeResults = _methodTreeResults.GetMethodTreeAndFileNameResults(userSelections);
             // A zero or negative method length, any blank application field, or missing tree
             // results returns an empty response without combining anything.
             if (userSelections == null || userSelections.MethodLength <= 0 || string.IsNullOrWhiteSpace(userSelections.ApplicationMode) || string.IsNullOrWhiteSpace(userSelections.ApplicationType) || string.IsNullOrWhiteSpace(userSelections.MethodType) || methodTreeResults == null)
@@ -354,7 +353,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
                 }
 
                 var msMethodMetadata = matchedConfig.MsMethodMetadata.MethodMetadata;
-                var  lcMethodMetadata = matchedConfig.LcMethodMetadata.MethodMetadata;
+                var lcMethodMetadata = matchedConfig.LcMethodMetadata.MethodMetadata;
 
                 /* Check existing defaul method cache */
                 var outputMethodFileName = methodTreeResults.UserModeSelection.CreateDefaultMethodName(methodTreeResults.UserModeSelection.LcModuleInfo.ConvertToAbbreviation(),
@@ -823,17 +822,16 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
                 var msMethodTemplateMetadata = _methodConfigurationProvider.LoadTemplateMethodMetadata(_gatesheadFolders.MsConfigFileName);
                 if (msMethodTemplateMetadata == null || msMethodTemplateMetadata.Length == 0) return new MethodTreeResponse();
 
-                var downloadMsMethodMetadata = _methodConfigOpts.GetMatchMsMetadata(msMethodTemplateMetadata, userSelections.NanoCartType, userSelections.MsModuleInfo);
-                if (!downloadMsMethodMetadata.Any()) return new MethodTreeResponse();
+                var matchedMsMethodMetadata = _methodConfigOpts.GetMatchMsMetadata(msMethodTemplateMetadata, userSelections.NanoCartType, userSelections.MsModuleInfo);
+                if (!matchedMsMethodMetadata.Any()) return new MethodTreeResponse();
 
 
                 var lcMethodTemplateMetadata = _methodConfigurationProvider.LoadTemplateMethodMetadata(_gatesheadFolders.LcConfigFileName);
                 if (lcMethodTemplateMetadata == null || lcMethodTemplateMetadata.Length == 0) return new MethodTreeResponse();
 
-                var downloadLcMethodMetadata = _methodConfigOpts.GetMatchLcMetadata(lcMethodTemplateMetadata, userSelections.NanoCartType, userSelections.LcModuleInfo);
-                if (!downloadLcMethodMetadata.Any()) return new MethodTreeResponse();
-                var methodTreeResponse = PrepareMethodTreeResponse(userSelections, downloadMsMethodMetadata, downloadLcMethodMetadata);
-                return methodTreeResponse;
+                var matchedLcMethodMetadata = _methodConfigOpts.GetMatchLcMetadata(lcMethodTemplateMetadata, userSelections.NanoCartType, userSelections.LcModuleInfo);
+                if (!matchedLcMethodMetadata.Any()) return new MethodTreeResponse();
+                return PrepareMethodTreeResponse(userSelections, matchedMsMethodMetadata, matchedLcMethodMetadata);
             }
             catch (Exception exp)
             {
