@@ -235,10 +235,9 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
         {
             var msDict = FindDistinctTemplateMethodForMethodTree(msSource, TemplateMethodType.Ms, methodRun);
             var lcDict = FindDistinctTemplateMethodForMethodTree(lcSource, TemplateMethodType.Lc, methodRun);
-            // These are composite tree keys rather than durations; a pair is produced only when
-            // both sides share mode, type, method kind and duration.
-            var commonDurations = msDict.Keys.Where(msDictKey => lcDict.ContainsKey(msDictKey));
-            foreach (var msDictKey in commonDurations)
+            // A pair is produced only when both sides share mode, type, method kind and duration.
+            var commonKeys = msDict.Keys.Where(msDictKey => lcDict.ContainsKey(msDictKey));
+            foreach (var msDictKey in commonKeys)
             {
                 yield return new MatchedLcMsMethodMetadata()
                 {
@@ -410,10 +409,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
                 }
 
                 // Extract the relevant properties
-                var methodName = item.ApplicationMode + item.ApplicationType + item.MethodType + item.MethodDurationTime.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                // Despite its name this holds the composite key, not a duration; FindTreeMatch
-                // reads the real duration back from the LC entry.
-                var duration = methodName.ToLowerInvariant();
+                var treeKey = (item.ApplicationMode + item.ApplicationType + item.MethodType + item.MethodDurationTime.ToString(System.Globalization.CultureInfo.InvariantCulture)).ToLowerInvariant();
                 var version = new Version("0.0");
                 switch (methodType)
                 {
@@ -427,16 +423,16 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
                 }
 
                 // Add to the dictionary when not found 
-                if (!metadataDict.ContainsKey(duration))
+                if (!metadataDict.ContainsKey(treeKey))
                 {
-                    metadataDict[duration] = (Version: version, Metadata: item);
+                    metadataDict[treeKey] = (Version: version, Metadata: item);
                     continue;
                 }
 
                 // Only replace the existing member method metadata with this one when its version is greater than the existing one
-                if (version.CompareTo(metadataDict[duration].Version) > 0)
+                if (version.CompareTo(metadataDict[treeKey].Version) > 0)
                 {
-                    metadataDict[duration] = (Version: version, Metadata: item);
+                    metadataDict[treeKey] = (Version: version, Metadata: item);
                 }
             }
 
