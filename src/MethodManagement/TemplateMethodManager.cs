@@ -216,11 +216,10 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.MethodManagement
                 }
 
                 var pathRoot = Path.GetPathRoot(baseDownloadFolderFullPath);
-                var directoryInfo = new DriveInfo(pathRoot);
-                const long unitMultiplicand = 1024 * 1024;
+                var driveInfo = new DriveInfo(pathRoot);
+                const long bytesPerMegabyte = 1024 * 1024;
 
-                var result = directoryInfo.AvailableFreeSpace / unitMultiplicand;
-                return result;
+                return driveInfo.AvailableFreeSpace / bytesPerMegabyte;
             }
             catch (Exception ex)
             {
@@ -274,8 +273,8 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.MethodManagement
             var retVal = new Dictionary<string, GhMatchedMethodTemplate>();
             foreach (var item in pairedMetadataCollection)
             {
-                var lcItem = ConvertToInstrumentMethodMetadata(item.Value.Item1);
-                var msItem = ConvertToInstrumentMethodMetadata(item.Value.Item2);
+                var lcItem = ConvertToInstrumentMethodMetadata(item.Value.lcMetadata);
+                var msItem = ConvertToInstrumentMethodMetadata(item.Value.msMetadata);
 
                 retVal[item.Key] = new GhMatchedMethodTemplate(lcItem, msItem);
             }
@@ -327,7 +326,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.MethodManagement
             Dictionary<string, List<TemplateMethodMetadata>> metadataDict, TemplateMethodType methodType)
         {
             var foundLocalMetadata = FoundMatchedMetadata(localMethodMetadata, downloadMetadata, methodType);
-            if ( !foundLocalMetadata && !string.IsNullOrWhiteSpace(downloadMetadata.CardModel))
+            if (!foundLocalMetadata && !string.IsNullOrWhiteSpace(downloadMetadata.CardModel))
             {
                 if (metadataDict.TryGetValue(downloadMetadata.CardModel, out var matchedMetadata))
                 {
@@ -553,11 +552,9 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.MethodManagement
         {
             // The fixed deploy message is what goes into the user-name argument of the audit
             // event.
-            var currentNTUser = MethodDeployAuditMessage;
-
             // The audit writes are not awaited, so a failure is only logged and never blocks or
             // undoes the deployment.
-            AsyncUtilities.FireAndForget(_auditTrailManager.LogEventRecordAndCommit(currentNTUser, string.Empty, string.Empty),
+            AsyncUtilities.FireAndForget(_auditTrailManager.LogEventRecordAndCommit(MethodDeployAuditMessage, string.Empty, string.Empty),
                 ex => _logger.LogError(ex, ErrorMessageContainer.ErrorMessageDictionary[200]));
             AsyncUtilities.FireAndForget(_auditTrailManager.LogFileTrackingAndCommit(dest, FileTrackingStatus.Created, ""),
                  ex => _logger.LogError(ex, ErrorMessageContainer.ErrorMessageDictionary[200]));
