@@ -597,7 +597,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod
             _sessionInfo.SubState = DownloadingSubState.CreateDestinationFolder;
             // SubState is reset so a new session never inherits a resume point from an earlier
             // failed one.
-            _sessionInfo.IsResume = false;;
+            _sessionInfo.IsResume = false;
         }
 
 
