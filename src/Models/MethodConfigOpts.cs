@@ -63,8 +63,8 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Models
             // Resolved against the application base directory, not the working directory, so the
             // file must ship next to the executable.
             string moduleDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            string options = Path.Combine(moduleDirectory, InstMethodConfigSettingsFileName);
-            bool isExists = Helpers.Utilities.TryValidFileExists(options);
+            string settingsFileName = Path.Combine(moduleDirectory, InstMethodConfigSettingsFileName);
+            bool isExists = Helpers.Utilities.TryValidFileExists(settingsFileName);
             MethodConfigOpts? instance = null;
 
             // When the file is absent, null is returned; callers must handle null separately from
@@ -73,7 +73,7 @@ namespace Brimerel.Xcalibur.Service.Module.GatesheadMethod.Models
             {
                 try
                 {
-                    string jsonText = File.ReadAllText(options);
+                    string jsonText = File.ReadAllText(settingsFileName);
                     // Json.NET can set the private setters here only through the
                     // constructor-created instance or its own settings; a JSON "null" literal
                     // yields null as well.
